@@ -127,17 +127,17 @@ namespace MGSplit
 			Console.WriteLine("Splitting out \"Boot.rom\"");
 			// FileMode.Create overwrites any output left from an earlier run in the input's
 			// folder.
-			FileStream outFile1 = new FileStream(dirPath + "\\Boot.rom", FileMode.Create);
+			FileStream outFile1 = new FileStream(Path.Combine(dirPath, "Boot.rom"), FileMode.Create);
 			outFile1.Write(InputFile, 0, gLoc);
 			outFile1.Close();
 			// *~*~*~* Create Gzip File *~*~*~*
 			Console.WriteLine("Splitting out \"Linux.gz\"");
-			FileStream outFile2 = new FileStream(dirPath + "\\Linux.gz", FileMode.Create);
+			FileStream outFile2 = new FileStream(Path.Combine(dirPath, "Linux.gz"), FileMode.Create);
 			outFile2.Write(InputFile, gLoc, cLoc-gLoc);
 			outFile2.Close();
 			// *~*~*~* Create CramFS File *~*~*~*
 			Console.WriteLine("Splitting out \"CramFS.img\"");
-			FileStream outFile3 = new FileStream(dirPath + "\\CramFS.img", FileMode.Create);
+			FileStream outFile3 = new FileStream(Path.Combine(dirPath, "CramFS.img"), FileMode.Create);
 			outFile3.Write(InputFile, cLoc, (InputFile.Length-cLoc));
 			outFile3.Close();
 		}
