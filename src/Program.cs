@@ -57,7 +57,7 @@ namespace MGSplit
 			{
 				Console.WriteLine("Gzip signature found at: 0x" + gzipLocation.ToString("x2"));
                 
-				cramfsLocation = IndexOfPattern(inByteArray, cramfsSig, 0);
+				cramfsLocation = IndexOfPattern(inByteArray, cramfsSig, gzipLocation);
 				if (cramfsLocation == -1)
 					Console.WriteLine("Cramfs signature not found..");
 				else
